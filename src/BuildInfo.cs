@@ -1,0 +1,23 @@
+using BoneworksModdingToolkit;
+using BoneworksModdingToolkit.Utilities;
+using CustomItemsFramework.FireModes;
+using CustomItemsFramework.ItemReplacement;
+using MelonLoader;
+using System;
+using UnhollowerBaseLib.Attributes;
+using UnityEngine;
+
+namespace CustomItemsFramework
+{
+    /// <summary>
+    /// Identifies the mod when MelonLoader loads it.
+    /// </summary>
+    public static class BuildInfo
+    {
+        public const string Name = "Custom Items Framework";
+        public const string Author = "Example Author";
+        public const string Company = null;
+        public const string Version = "1.4.1";
+        public const string DownloadLink = null;
+    }
+}
