@@ -1,11 +1,12 @@
 using BoneworksModdingToolkit;
-using BoneworksModdingToolkit.Utilities;
+using CustomItemsFramework;
 using CustomItemsFramework.FireModes;
 using CustomItemsFramework.ItemReplacement;
 using MelonLoader;
 using System;
-using UnhollowerBaseLib.Attributes;
 using UnityEngine;
+
+[assembly: MelonInfo(typeof(CustomItemsMod), BuildInfo.Name, BuildInfo.Version, BuildInfo.Author, BuildInfo.DownloadLink)]
 
 namespace CustomItemsFramework
 {

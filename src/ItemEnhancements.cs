@@ -9,7 +9,7 @@
  * exceptions, so a malformed item never stops the game's code.
  */
 using BoneworksModdingToolkit.BoneHook;
-using Harmony;
+using HarmonyLib;
 using MelonLoader;
 using StressLevelZero.Props.Weapons;
 using StressLevelZero.Pool;

@@ -77,7 +77,7 @@ namespace CustomItemsFramework
         /// Relative to the user data directory and ending in a separator, so file names can be
         /// appended directly.
         /// </summary>
-        internal static string customItemsLocalDir = @"CustomItems\";
+        internal static string customItemsLocalDir = "CustomItems" + Path.DirectorySeparatorChar;
         internal static string customItemsFullDir;
         internal static string parentObjectName = "CustomItems.prefab";
         internal static string oldCompatibilyName = "CustomGun.prefab";
@@ -93,7 +93,7 @@ namespace CustomItemsFramework
             customItemsFullDir = AssetBundles.userDataDir + customItemsLocalDir;
             // Creates the folder under the current directory if it is missing and does nothing if
             // it already exists.
-            Directory.CreateDirectory(Directory.GetCurrentDirectory() + "\\" + customItemsFullDir);
+            Directory.CreateDirectory(Path.Combine(Directory.GetCurrentDirectory(), customItemsFullDir));
         }
         internal static void LoadItems(bool shouldLog)
         {
@@ -131,7 +131,7 @@ namespace CustomItemsFramework
                     for (int k = 0; k < parentGameObject.transform.childCount; k++)
                     {
                         // An item that throws is skipped; it is neither counted nor added to any
-                        // list.
+                        // item list, and its exception's text goes to Console.exceptions.
                         try
                         {
                             GameObject item = parentGameObject.transform.GetChild(k).gameObject;
@@ -184,7 +184,7 @@ namespace CustomItemsFramework
                                 loadedCount++;
                             }
                         }
-                        catch { }
+                        catch (Exception e) { Console.exceptions.Add(e.ToString()); }
                     }
                     // A bundle with no loaded items is logged as failed but is still kept loaded
                     // and recorded below.
