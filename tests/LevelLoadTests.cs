@@ -20,6 +20,7 @@ namespace CustomItemsFramework.Tests
         public void SkinsReskinLevelObjectsOfTheirName()
         {
             Assert.Contains("1 skins in walls.melon", game.startOutput);
+            Assert.Contains("Failed to load skins from broken.melon", game.startOutput);
             GameLoop.LoadLevel(3, "scene_range.json");
             Assert.Equal("Brick", Skin("Wall").name);
             Assert.Same(Shader.Find("Standard"), Skin("Wall").shader);
@@ -63,6 +64,15 @@ namespace CustomItemsFramework.Tests
             Assert.Equal("NOT ALL WEAPONS/ITEMS ARE OFFICIAL", text.text);
             Assert.Equal(Color.red, text.color);
             Assert.Equal(TextAnchor.LowerRight, text.alignment);
+
+            Object.Destroy(Game.Object("DisclaimerCanvas"));
+            Preferences.dave = true;
+            try
+            {
+                GameLoop.LoadLevel(5);
+                Assert.Empty(Object.FindObjectsOfType<Text>());
+            }
+            finally { Preferences.dave = false; }
         }
     }
 }
