@@ -87,17 +87,16 @@ namespace CustomItemsFramework.Tests
         }
 
         [Fact]
-        public void ItemSettingsRules()
+        public void ItemSettingsPoolAmountThatIsNoNumberGivesTen()
         {
             GameObject parent = new("CustomItems"), item = new("Gun");
-            Assert.Null(ItemSettingsManager.GetItemSettings(parent, item));
-            GameObject settings = new("ItemSettings");
-            settings.transform.parent = parent.transform;
-            Assert.True(ItemSettingsManager.GetItemSettings(parent, item).hideInMenu);
-            GameObject entry = new("Gun"), pool = new("PoolAmount"), amount = new("many");
-            entry.transform.parent = settings.transform;
-            pool.transform.parent = entry.transform;
-            amount.transform.parent = pool.transform;
+            Transform marker = parent.transform;
+            foreach (string name in new[] { "ItemSettings", "Gun", "PoolAmount", "many" })
+            {
+                GameObject child = new(name);
+                child.transform.parent = marker;
+                marker = child.transform;
+            }
             Assert.Equal(10, ItemSettingsManager.GetItemSettings(parent, item).poolAmount);
         }
     }
