@@ -62,8 +62,7 @@ namespace UnityEngine
             GameObject gameObject = new((string)json["name"], inScene);
             gameObject.SetActive((bool?)json["active"] ?? true);
             Transform transform = gameObject.transform;
-            transform.parentTransform = parent;
-            parent?.children.Add(transform);
+            transform.parent = parent;
             transform.localPosition = ReadVector(json["position"]) ?? Vector3.zero;
             Vector3 euler = ReadVector(json["rotation"]) ?? Vector3.zero;
             transform.localRotation = Quaternion.Euler(euler.x, euler.y, euler.z);

@@ -62,9 +62,8 @@ namespace UnityEngine
             }
             foreach (object clone in clones.Values.ToList()) RemapFields(clone, clones);
             GameObject rootClone = (GameObject)clones[root];
-            rootClone.transform.parentTransform = null;
-            rootClone.transform.localPosition = root.transform.position;
-            rootClone.transform.localRotation = root.transform.rotation;
+            // Unparenting keeps the original's world position and rotation.
+            rootClone.transform.parent = null;
             rootClone.name = root.name + "(Clone)";
             foreach (GameObject gameObject in rootClone.Tree()) { gameObject.keepOnLoad = false; GameObject.scene.Add(gameObject); }
             return (T)clones[original];
