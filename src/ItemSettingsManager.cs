@@ -51,15 +51,15 @@ namespace CustomItemsFramework
         private static int GetPoolAmount(Transform settingsObj)
         {
             Transform poolAmountTransform = settingsObj.Find("PoolAmount");
-            // A missing marker or a name that is not an integer gives 10.
-            if (poolAmountTransform != null && int.TryParse(poolAmountTransform.GetChild(0).name, out int poolAmount)) return poolAmount;
+            // A missing marker or child, or a name that is not an integer, gives 10.
+            if (poolAmountTransform != null && poolAmountTransform.childCount > 0 && int.TryParse(poolAmountTransform.GetChild(0).name, out int poolAmount)) return poolAmount;
             return 10;
         }
         private static CategoryFilters GetCategory(Transform settingsObj)
         {
             Transform categoryTransform = settingsObj.Find("Category");
-            if (categoryTransform != null && int.TryParse(categoryTransform.GetChild(0).name, out int category)) return (CategoryFilters)category;
-            // A missing marker or a name that is not an integer gives GUNS.
+            if (categoryTransform != null && categoryTransform.childCount > 0 && int.TryParse(categoryTransform.GetChild(0).name, out int category)) return (CategoryFilters)category;
+            // A missing marker or child, or a name that is not an integer, gives GUNS.
             return CategoryFilters.GUNS;
         }
     }
