@@ -169,10 +169,11 @@ namespace CustomItemsFramework
 
                                 // Reads the Category child's first child name as an integer;
                                 // without that child, the first child of the item's last child is
-                                // read instead.
+                                // read instead, and the default stays when that is missing or not
+                                // an integer.
                                 Transform poolAmountTransform = item.transform.Find(categoryName);
                                 if (poolAmountTransform != null) category = Convert.ToInt32(poolAmountTransform.GetChild(0).name);
-                                else if (item.transform.GetChild(item.transform.childCount - 1).GetChild(0) != null) category = Convert.ToInt32(item.transform.GetChild(item.transform.childCount - 1).GetChild(0).name);
+                                else if (item.transform.childCount > 0 && item.transform.GetChild(item.transform.childCount - 1).childCount > 0 && int.TryParse(item.transform.GetChild(item.transform.childCount - 1).GetChild(0).name, out int lastChildCategory)) category = lastChildCategory;
 
                                 Transform poolAmountTransform2 = item.transform.Find(poolAmountName);
                                 if (poolAmountTransform2 != null) poolAmount = Convert.ToInt32(poolAmountTransform2.GetChild(0).name);
@@ -215,7 +216,9 @@ namespace CustomItemsFramework
                 }
                 // A bundle without the parent prefab but with the legacy prefab becomes a single
                 // item titled "Funny Gun", with pool 10 and the default category, shown in the
-                // menu. That bundle is added to neither assetBundles nor bundleDatas.
+                // menu. That bundle is tracked in assetBundles, as is one with neither prefab, but
+                // is not added to bundleDatas.
+                assetBundles.Add(assetBundle);
                 Il2CppSystem.Object legacyObject = assetBundle.LoadAsset(oldCompatibilyName);
                 if (legacyObject != null)
                 {

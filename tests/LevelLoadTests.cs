@@ -47,6 +47,8 @@ namespace CustomItemsFramework.Tests
                 GameLoop.LoadLevel(4);
                 Assert.DoesNotContain(SpawnMenu.entries, e => e.title == "Extra");
                 Assert.Contains(SpawnMenu.entries, e => e.title == "Pistol");
+                // The legacy bundle is unloaded too, so it loads again.
+                Assert.Contains(SpawnMenu.entries, e => e.title == "Funny Gun");
             }
             finally
             {

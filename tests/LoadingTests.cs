@@ -18,7 +18,7 @@ namespace CustomItemsFramework.Tests
         public void LoadsEveryBundleButIgnoredFoldersAndLogsTheOutcome()
         {
             string sep = Path.DirectorySeparatorChar.ToString();
-            Assert.Contains("5/6 in weapons.melon", game.startOutput);
+            Assert.Contains("6/7 in weapons.melon", game.startOutput);
             Assert.Contains($"4/4 in more{sep}settings.melon", game.startOutput);
             Assert.Contains("1/1 in legacy.melon", game.startOutput);
             Assert.Contains("Failed to load broken.melon", game.startOutput);
@@ -39,6 +39,8 @@ namespace CustomItemsFramework.Tests
             // Without a Category marker the first child of the item's last child gives it.
             Assert.Equal((CategoryFilters.MELEE, 10), (menu["Sword"].category, menu["Sword"].poolAmount));
             Assert.Equal((CategoryFilters.MELEE, 3), (menu["Knife"].category, menu["Knife"].poolAmount));
+            // Without markers or children the defaults stay.
+            Assert.Equal((CategoryFilters.GUNS, 10), (menu["Bare"].category, menu["Bare"].poolAmount));
             // An ItemSettings entry without markers gives GUNS and 10.
             Assert.Equal((CategoryFilters.GUNS, 10), (menu["Plain"].category, menu["Plain"].poolAmount));
             Assert.DoesNotContain("PistolMag", menu.Keys);

@@ -3,7 +3,8 @@
  * tree, each object {name, active, position, rotation (Euler degrees), scale,
  * components: {TypeName: {member: value}}, children: [...]}. A member that refers to an object or
  * component is written as its path from the asset's root object, as Transform.Find takes it ("" is
- * the root); nested plain data is a nested JSON object. A missing or malformed file fails to load.
+ * the root); nested plain data is a nested JSON object. A missing or malformed file fails to load,
+ * and so does a file that a bundle not yet unloaded holds, as in Unity.
  */
 using System;
 using System.Collections;
@@ -17,18 +18,23 @@ namespace UnityEngine
 {
     public class AssetBundle : Object
     {
+        private static readonly HashSet<string> loadedFiles = new();
         private readonly Dictionary<string, GameObject> assets = new();
+        private string file;
 
-        /// <summary>Returns null when the file is missing or malformed.</summary>
+        /// <summary>Returns null when the file is missing, malformed or already loaded.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
+            string file = Path.GetFullPath(path);
+            if (loadedFiles.Contains(file)) return null;
             try
             {
-                AssetBundle bundle = new() { name = Path.GetFileName(path) };
+                AssetBundle bundle = new() { name = Path.GetFileName(path), file = file };
                 foreach (JProperty asset in JObject.Parse(File.ReadAllText(path)).Properties())
                 {
                     bundle.assets[asset.Name] = BundleReader.Read((JObject)asset.Value, false);
                 }
+                loadedFiles.Add(file);
                 return bundle;
             }
             catch (Exception) { return null; }
@@ -41,6 +47,7 @@ namespace UnityEngine
         {
             if (unloadAllLoadedObjects) foreach (GameObject asset in assets.Values) Destroy(asset);
             assets.Clear();
+            loadedFiles.Remove(file);
             destroyed = true;
         }
     }
