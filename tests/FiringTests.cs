@@ -14,16 +14,6 @@ namespace CustomItemsFramework.Tests
 
         private static string Fire(GameObject gun, int frames = 1) => Game.Capture(() => GameLoop.Fire(gun.GetComponent<Gun>(), frames));
         private static int Shots(Action action) => Game.Capture(action).Split('\n').Count(l => l.StartsWith("shot "));
-        private static void AddMarker(GameObject item, string path)
-        {
-            Transform parent = item.transform;
-            foreach (string name in path.Split('/'))
-            {
-                GameObject marker = new(name);
-                marker.transform.parent = parent;
-                parent = marker.transform;
-            }
-        }
 
         [Fact]
         public void MuzzleFlashMarkersAndCasingScale()
@@ -34,12 +24,12 @@ namespace CustomItemsFramework.Tests
             Assert.Contains("casing (0.5, 0.5, 2)", shot);
             pistol.GetComponent<Gun>().isSilenced = true;
             Assert.Contains("flare (0.15, 0.15, 0.15)", Fire(pistol));
-            AddMarker(pistol, "ForceMuzzleFlash");
+            Game.AddMarker(pistol, "ForceMuzzleFlash");
             Assert.Contains("flare (1, 1, 1)", Fire(pistol));
             // SilencedMuzzleFlash wins over ForceMuzzleFlash, and NoMuzzleFlash over both.
-            AddMarker(pistol, "SilencedMuzzleFlash");
+            Game.AddMarker(pistol, "SilencedMuzzleFlash");
             Assert.Contains("flare (0.15, 0.15, 0.15)", Fire(pistol));
-            AddMarker(pistol, "NoMuzzleFlash");
+            Game.AddMarker(pistol, "NoMuzzleFlash");
             shot = Fire(pistol);
             Assert.Contains("shot Pistol(Clone)", shot);
             Assert.DoesNotContain("flare", shot);
@@ -93,7 +83,7 @@ namespace CustomItemsFramework.Tests
             Assert.Equal(3, Shots(() => { GameLoop.Fire(burst); GameLoop.RunFrames(11); }));
 
             GameObject timed = CustomItemsMod.GetCustomItem("Burst");
-            AddMarker(timed, "BurstTimeout/100");
+            Game.AddMarker(timed, "BurstTimeout/100");
             Gun timedGun = timed.GetComponent<Gun>();
             Assert.Equal(3, Shots(() => { GameLoop.Fire(timedGun); GameLoop.RunFrames(8); }));
             Assert.Equal(1, Shots(() => GameLoop.Fire(timedGun)));

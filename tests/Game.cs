@@ -55,6 +55,18 @@ namespace CustomItemsFramework.Tests
         public static void EmptyLevel() => GameLoop.LoadLevel(0);
 
         public static GameObject Object(string path) => GameLoop.Find(path);
+
+        /// <summary>Puts a chain of marker objects, one for each name of the path, under the item.</summary>
+        public static void AddMarker(GameObject item, string path)
+        {
+            Transform parent = item.transform;
+            foreach (string name in path.Split('/'))
+            {
+                GameObject marker = new(name);
+                marker.transform.parent = parent;
+                parent = marker.transform;
+            }
+        }
     }
 
     [CollectionDefinition("Game")]

@@ -92,13 +92,7 @@ namespace CustomItemsFramework.Tests
         public void ItemSettingsPoolAmountThatIsNoNumberGivesTen()
         {
             GameObject parent = new("CustomItems"), item = new("Gun");
-            Transform marker = parent.transform;
-            foreach (string name in new[] { "ItemSettings", "Gun", "PoolAmount", "many" })
-            {
-                GameObject child = new(name);
-                child.transform.parent = marker;
-                marker = child.transform;
-            }
+            Game.AddMarker(parent, "ItemSettings/Gun/PoolAmount/many");
             Assert.Equal(10, ItemSettingsManager.GetItemSettings(parent, item).poolAmount);
         }
     }
