@@ -148,14 +148,14 @@ namespace CustomItemsFramework
                             var itemSettings = ItemSettingsManager.GetItemSettings(parentGameObject, item);
                             if (itemSettings != null)
                             {
-                                CategoryFilters category = ((ItemSettings)itemSettings).category;
-                                int poolAmount = ((ItemSettings)itemSettings).poolAmount;
-                                ItemData itemData = new(item, item.name, poolAmount, category, ((ItemSettings)itemSettings).hideInMenu);
+                                CategoryFilters category = itemSettings.category;
+                                int poolAmount = itemSettings.poolAmount;
+                                ItemData itemData = new(item, item.name, poolAmount, category, itemSettings.hideInMenu);
                                 itemDatas.Add(itemData);
                                 itemsFromBundle.Add(itemData);
                                 // Turns an enum name such as GUNS into "Guns/", while hidden items
                                 // get no prefix.
-                                string categoryName = ((ItemSettings)itemSettings).hideInMenu ? "" : $"{CultureInfo.CurrentCulture.TextInfo.ToTitleCase(category.ToString().ToLower())}/";
+                                string categoryName = itemSettings.hideInMenu ? "" : $"{CultureInfo.CurrentCulture.TextInfo.ToTitleCase(category.ToString().ToLower())}/";
                                 verboseNames.Add(new(item.name, categoryName));
                                 loadedCount++;
                                 continue;
