@@ -80,7 +80,7 @@ namespace CustomItemsFramework
         internal static string customItemsLocalDir = "CustomItems" + Path.DirectorySeparatorChar;
         internal static string customItemsFullDir;
         internal static string parentObjectName = "CustomItems.prefab";
-        internal static string oldCompatibilyName = "CustomGun.prefab";
+        internal static string oldCompatibilityName = "CustomGun.prefab";
         internal static List<ItemData> itemDatas = new();
         internal static List<BundleData> bundleDatas = new();
         internal static List<AssetBundle> assetBundles = new();
@@ -126,7 +126,7 @@ namespace CustomItemsFramework
                     int loadedCount = 0;
                     // Starts at the child count and loses one for the ItemSettings child, so a
                     // parent with five children, one of them ItemSettings, reports a total of 4.
-                    int arrayLength = parentGameObject.transform.childCount;
+                    int totalCount = parentGameObject.transform.childCount;
                     List<VerboseLoggingInfo> verboseNames = new List<VerboseLoggingInfo>();
                     for (int k = 0; k < parentGameObject.transform.childCount; k++)
                     {
@@ -139,7 +139,7 @@ namespace CustomItemsFramework
                             // The ItemSettings child holds configuration only and is not an item.
                             if (item.name == "ItemSettings")
                             {
-                                arrayLength--;
+                                totalCount--;
                                 continue;
                             }
                             ItemShaders.FixObjectShader(item);
@@ -155,8 +155,8 @@ namespace CustomItemsFramework
                                 itemsFromBundle.Add(itemData);
                                 // Turns an enum name such as GUNS into "Guns/", while hidden items
                                 // get no prefix.
-                                string categoryName = itemSettings.hideInMenu ? "" : $"{CultureInfo.CurrentCulture.TextInfo.ToTitleCase(category.ToString().ToLower())}/";
-                                verboseNames.Add(new(item.name, categoryName));
+                                string categoryPrefix = itemSettings.hideInMenu ? "" : $"{CultureInfo.CurrentCulture.TextInfo.ToTitleCase(category.ToString().ToLower())}/";
+                                verboseNames.Add(new(item.name, categoryPrefix));
                                 loadedCount++;
                                 continue;
                             }
@@ -171,12 +171,12 @@ namespace CustomItemsFramework
                                 // without that child, the first child of the item's last child is
                                 // read instead, and the default stays when that is missing or not
                                 // an integer.
-                                Transform poolAmountTransform = item.transform.Find(categoryName);
-                                if (poolAmountTransform != null) category = Convert.ToInt32(poolAmountTransform.GetChild(0).name);
+                                Transform categoryTransform = item.transform.Find(categoryName);
+                                if (categoryTransform != null) category = Convert.ToInt32(categoryTransform.GetChild(0).name);
                                 else if (item.transform.childCount > 0 && item.transform.GetChild(item.transform.childCount - 1).childCount > 0 && int.TryParse(item.transform.GetChild(item.transform.childCount - 1).GetChild(0).name, out int lastChildCategory)) category = lastChildCategory;
 
-                                Transform poolAmountTransform2 = item.transform.Find(poolAmountName);
-                                if (poolAmountTransform2 != null) poolAmount = Convert.ToInt32(poolAmountTransform2.GetChild(0).name);
+                                Transform poolAmountTransform = item.transform.Find(poolAmountName);
+                                if (poolAmountTransform != null) poolAmount = Convert.ToInt32(poolAmountTransform.GetChild(0).name);
                                 ItemData itemData = new(item, item.name, poolAmount, (CategoryFilters)category, hideInMenu != null);
                                 itemDatas.Add(itemData);
                                 itemsFromBundle.Add(itemData);
@@ -199,7 +199,7 @@ namespace CustomItemsFramework
                         }
                         if (shouldLog)
                         {
-                            Console.LogSuccess(fileName, loadedCount, arrayLength);
+                            Console.LogSuccess(fileName, loadedCount, totalCount);
                             if (Preferences.useVerboseLogging)
                             {
                                 // Verbose names are printed in the reverse of their loading order.
@@ -219,7 +219,7 @@ namespace CustomItemsFramework
                 // menu. That bundle is tracked in assetBundles, as is one with neither prefab, but
                 // is not added to bundleDatas.
                 assetBundles.Add(assetBundle);
-                Il2CppSystem.Object legacyObject = assetBundle.LoadAsset(oldCompatibilyName);
+                Il2CppSystem.Object legacyObject = assetBundle.LoadAsset(oldCompatibilityName);
                 if (legacyObject != null)
                 {
                     GameObject gameObject = legacyObject.Cast<GameObject>();
