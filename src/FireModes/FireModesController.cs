@@ -185,7 +185,7 @@ namespace CustomItemsFramework.FireModes
 
             for(int i = 0; i < guns.Count; i++)
             {
-                if (guns[i].uuid == id)
+                if (guns[i].instanceID == id)
                     return guns[i];
             }
 
@@ -201,7 +201,7 @@ namespace CustomItemsFramework.FireModes
         public FireMode curFireMode;
         public float timeToAllowFire;
 
-        public int uuid;
+        public int instanceID;
 
         public float burstTimeout = 0.25f;
 
@@ -217,7 +217,7 @@ namespace CustomItemsFramework.FireModes
         public GunInfo(Gun gun)
         {
             this.gun = gun;
-            this.uuid = gun.GetInstanceID();
+            this.instanceID = gun.GetInstanceID();
 
             // Get burst info
             var burstObj = gun.transform.Find(FireModesController.burstFireObjName);
