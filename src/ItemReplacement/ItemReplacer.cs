@@ -126,14 +126,14 @@ namespace CustomItemsFramework.ItemReplacement
                         // handled once.
                         List<int> magsDone = new List<int>();
 
-                        foreach (Collider mag in magstoconvert)
+                        foreach (Collider magCollider in magstoconvert)
                         {
-                            Magazine mag2 = mag.gameObject.GetComponentInParent<Magazine>();
-                            if (mag2 != null)
+                            Magazine existingMag = magCollider.gameObject.GetComponentInParent<Magazine>();
+                            if (existingMag != null)
                             {
                                 // The ID is recorded even when no swap happens, so incompatible
                                 // magazines are not checked again for this gun.
-                                if (!magsDone.Contains(mag2.gameObject.GetInstanceID()))
+                                if (!magsDone.Contains(existingMag.gameObject.GetInstanceID()))
                                 {
                                     // Check if both guns has mags
                                     if (newGun.magazineSocket != null && newGun.magazineSocket.magazineData != null && newGun.magazineSocket.magazineData.spawnableObject != null)
@@ -141,23 +141,23 @@ namespace CustomItemsFramework.ItemReplacement
                                         if (existingGuns[iGun].magazineSocket != null && existingGuns[iGun].magazineSocket.magazineData != null && existingGuns[iGun].magazineSocket.magazineData.spawnableObject != null)
                                         {
                                             // Check if magazine is compatible with new gun
-                                            if (existingGuns[iGun].magazineSocket.magazineData.spawnableObject.title == mag2.magazineData.spawnableObject.title)
+                                            if (existingGuns[iGun].magazineSocket.magazineData.spawnableObject.title == existingMag.magazineData.spawnableObject.title)
                                             {
                                                 GameObject customMag = CustomItemsMod.GetCustomItem(newGun.magazineSocket.magazineData.spawnableObject.prefab.name);
                                                 Magazine newMag = customMag.GetComponent<Magazine>();
                                                 newMag.ResetMagazine();
                                                 // Set position and rotation
-                                                Quaternion gripRotMag = Quaternion.LookRotation(mag2.grip.transform.forward, mag2.grip.transform.up);
+                                                Quaternion gripRotMag = Quaternion.LookRotation(existingMag.grip.transform.forward, existingMag.grip.transform.up);
                                                 Quaternion diffMag = Quaternion.Inverse(customMag.transform.rotation) * newMag.grip.transform.rotation;
 
                                                 customMag.transform.rotation = gripRotMag * Quaternion.Inverse(diffMag);
-                                                customMag.transform.position = mag2.grip.transform.position + (customMag.transform.position - newMag.grip.transform.position);
-                                                mag2.gameObject.SetActive(false);
+                                                customMag.transform.position = existingMag.grip.transform.position + (customMag.transform.position - newMag.grip.transform.position);
+                                                existingMag.gameObject.SetActive(false);
                                             }
                                         }
                                     }
                                     // mag is done
-                                    magsDone.Add(mag2.gameObject.GetInstanceID());
+                                    magsDone.Add(existingMag.gameObject.GetInstanceID());
                                 }
                             }
                         }
@@ -419,11 +419,11 @@ namespace CustomItemsFramework.ItemReplacement
         {
             // This strips " (n)" and " [n]" with one to three digits. The trailing * also removes
             // any repeated closing brackets.
-            Regex rgx1 = new Regex(@" \([0-9][0-9]?[0-9]?\)*");
-            str = rgx1.Replace(str, "");
+            Regex parenthesesRegex = new Regex(@" \([0-9][0-9]?[0-9]?\)*");
+            str = parenthesesRegex.Replace(str, "");
 
-            Regex rgx2 = new Regex(@" \[[0-9][0-9]?[0-9]?\]*");
-            return rgx2.Replace(str, "");
+            Regex bracketsRegex = new Regex(@" \[[0-9][0-9]?[0-9]?\]*");
+            return bracketsRegex.Replace(str, "");
         }
     }
 
