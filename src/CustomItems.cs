@@ -151,12 +151,12 @@ namespace CustomItemsFramework
                 scaler.referenceResolution = new Vector2(1920, 1080);
                 GameObject.DontDestroyOnLoad(canvas.gameObject);
 
-                Text text1 = UI.CreateText(canvas, "", 1, new Vector2(500, 100), new Vector2(1f, 0), new Vector2(-10f, 0f), UI.AnchorType.BottomRight, UnityEngine.TextAnchor.LowerRight);
-                text1.text = "NOT ALL WEAPONS/ITEMS ARE OFFICIAL";
-                text1.color = Color.red;
-                text1.fontSize = 25;
-                text1.GetComponent<RectTransform>().localScale = Vector3.one;
-                text1.GetComponent<RectTransform>().sizeDelta = new Vector2(500, 100);
+                Text disclaimerText = UI.CreateText(canvas, "", 1, new Vector2(500, 100), new Vector2(1f, 0), new Vector2(-10f, 0f), UI.AnchorType.BottomRight, UnityEngine.TextAnchor.LowerRight);
+                disclaimerText.text = "NOT ALL WEAPONS/ITEMS ARE OFFICIAL";
+                disclaimerText.color = Color.red;
+                disclaimerText.fontSize = 25;
+                disclaimerText.GetComponent<RectTransform>().localScale = Vector3.one;
+                disclaimerText.GetComponent<RectTransform>().sizeDelta = new Vector2(500, 100);
             }
         }
     }
