@@ -28,7 +28,7 @@ namespace CustomItemsFramework
             {
                 for (int i = 0; i < failedBundles.Count; i++)
                 {
-                    MelonLoader.MelonLogger.Log($"Failed to load " + failedBundles[i]);
+                    MelonLoader.MelonLogger.Log("Failed to load " + failedBundles[i]);
                 }
             }
             if (Preferences.logExceptions)
